@@ -188,6 +188,13 @@ public class Harvestable : MonoBehaviour
         return true;
     }
 
+    // A beehive's or sap collector's extraction spawns what it holds as a drop beside it and empties it.
+    protected void Extract()
+    {
+        ItemDrop.Spawn(m_item, m_amount, transform.position, ZNet.GetUID());
+        m_amount = 0;
+    }
+
     // One holding that amount of the item, where the player stands, owned by that game.
     public static T Place<T>(string item, int amount, long owner) where T : Harvestable, new()
     {
@@ -219,18 +226,7 @@ public class Pickable : Harvestable
     }
 }
 
-// What Beehive and SapCollector share: an extraction spawns what they hold as a drop beside
-// them and empties them.
-public class Extractor : Harvestable
-{
-    protected void Extract()
-    {
-        ItemDrop.Spawn(m_item, m_amount, transform.position, ZNet.GetUID());
-        m_amount = 0;
-    }
-}
-
-public class Beehive : Extractor
+public class Beehive : Harvestable
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt) => Use(RPC_Extract);
@@ -239,7 +235,7 @@ public class Beehive : Extractor
     private void RPC_Extract(long caller) { Extract(); }
 }
 
-public class SapCollector : Extractor
+public class SapCollector : Harvestable
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt) => Use(RPC_Extract);
