@@ -17,7 +17,7 @@ namespace GatherTweaks
         private const float Window = 2.5f;
         private const float Radius = 3f;
 
-        internal static Vector3 _lastPickPos;
+        internal static Vector3 LastPickPos;
 
         private static bool _myPick;
         private static readonly List<ItemDrop> Pending = new List<ItemDrop>();
@@ -32,7 +32,7 @@ namespace GatherTweaks
         {
             if (!__result || character == null || character != Player.m_localPlayer) return;
             LastPickTime = Time.time;
-            _lastPickPos = __instance.transform.position;
+            LastPickPos = __instance.transform.position;
             Plugin.Debug("[pick] " + __instance.name);
         }
 
@@ -112,7 +112,7 @@ namespace GatherTweaks
                 }
                 // A drop spawned more than 3 m from the last pick belongs to something else and is
                 // left alone.
-                if (Vector3.Distance(d.transform.position, _lastPickPos) > Radius)
+                if (Vector3.Distance(d.transform.position, LastPickPos) > Radius)
                 {
                     Plugin.Debug("[pick] ignored drop too far: " + d.name);
                     Pending.RemoveAt(i);
@@ -183,7 +183,7 @@ namespace GatherTweaks
             // An extraction counts as a pick, so the Picking slowdown mode and the pending window
             // both start from it.
             Picking.LastPickTime = Time.time;
-            Picking._lastPickPos = c.transform.position;
+            Picking.LastPickPos = c.transform.position;
         }
 
         [HarmonyPostfix, HarmonyPatch(typeof(Beehive), "Interact")]
