@@ -224,19 +224,19 @@ namespace GatherTweaks
         }
 
         /// <summary>
-        /// Priority 600 is above Harmony's default of 400, so ownership is claimed ahead of
+        /// Priority.High is above Harmony's default Priority.Normal, so ownership is claimed ahead of
         /// default-priority prefixes and before the game's Interact runs.
         /// </summary>
         [HarmonyPatch(typeof(Pickable), "Interact")]
-        [HarmonyPrefix, HarmonyPriority(600)]
+        [HarmonyPrefix, HarmonyPriority(Priority.High)]
         private static void Pick(Humanoid character, ZNetView ___m_nview) { Take(___m_nview, character, "pick"); }
 
         [HarmonyPatch(typeof(Beehive), "Interact")]
-        [HarmonyPrefix, HarmonyPriority(600)]
+        [HarmonyPrefix, HarmonyPriority(Priority.High)]
         private static void Hive(Humanoid character, ZNetView ___m_nview) { Take(___m_nview, character, "beehive"); }
 
         [HarmonyPatch(typeof(SapCollector), "Interact")]
-        [HarmonyPrefix, HarmonyPriority(600)]
+        [HarmonyPrefix, HarmonyPriority(Priority.High)]
         private static void Sap(Humanoid character, ZNetView ___m_nview) { Take(___m_nview, character, "sap"); }
     }
 }
